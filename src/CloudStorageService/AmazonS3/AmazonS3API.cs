@@ -227,7 +227,7 @@ namespace CloudStorageService.AmazonS3
         public static Task<BucketListWithoutNamespace> Login(String accessTocken)
         {
             return Task.Factory.StartNewTCS<BucketListWithoutNamespace>(tcs => CreateHttp(accessTocken, "GET", AmazonS3API.BaseUrl)
-                .GetXMLResponseForS3(BucketListSerializer, BucketListWithoutNamespaceSerializer).ContinueWithExceptionHandlerTCS(tcs, bucktList =>
+                .GetXMLResponseForS3<BucketListWithoutNamespace>(BucketListSerializer, BucketListWithoutNamespaceSerializer).ContinueWithExceptionHandlerTCS(tcs, bucktList =>
                 {
                     tcs.TrySetResult(bucktList);
                 }, HandleException));
@@ -267,7 +267,7 @@ namespace CloudStorageService.AmazonS3
         }
 
         static readonly XmlSerializer ListDeleteMarkersSerializer = new XmlSerializer(typeof(ListDeleteMarkers));
-        public static Task<FileList> List(string bucket, string path, string region, string continuationToken, int maxKeys, AmazonS3Service service,
+        public static Task<FileList> List(string bucket, string path, string region, string continuationToken = null, int maxKeys = 1000, AmazonS3Service _service = null,
             CancellationToken cancellationToken = default(CancellationToken), SearchOptions searchOptions = default(SearchOptions))
         {
             return Task.Factory.StartNewTCS<FileList>(tcs =>
@@ -275,12 +275,12 @@ namespace CloudStorageService.AmazonS3
                 // Ref: http://docs.aws.amazon.com/AmazonS3/latest/API/v2-RESTBucketGET.html
                 // maxKeys used to indicate the number of returned files and folders, not the number of returned files
 
-                string url = GetListURL(bucket, path, continuationToken, maxKeys, service, searchOptions.IsAllSubfolders);
+                string url = GetListURL(bucket, path, continuationToken, maxKeys, _service, searchOptions.IsAllSubfolders);
 
                 // path is reused here as the signing path for the bucket root, after the list URL
                 // has already been built from the prefix value.
-                path = AdjustPathForBucket(bucket, "", service.IsSSLOn());
-                service.CreateHttp("GET", url, path, region).ContinueWithExceptionHandlerTCS(tcs, req =>
+                path = AdjustPathForBucket(bucket, "", _service.IsSSLOn());
+                _service.CreateHttp("GET", url, path, region).ContinueWithExceptionHandlerTCS(tcs, req =>
                 {
                     req.GetXMLResponse<FileList>(FileListSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);
                 }, HandleException);
@@ -352,8 +352,8 @@ namespace CloudStorageService.AmazonS3
         #endregion List
 
         #region Upload
-        public static Task Upload(string bucket, string path, string region, byte[] payload, long length, Func<long, Stream, Task> streamAction, AmazonS3Service service
-            , CancellationToken cancellationToken)
+        public static Task Upload(string bucket, string path, string region, byte[] stream = null, long length = 0, Func<long, Stream, Task> writeStreamAction = null, AmazonS3Service service = null
+            , CancellationToken cancellationToken = default(CancellationToken))
         {
             return Task.Factory.StartNewTCS(tcs =>
             {
@@ -361,9 +361,9 @@ namespace CloudStorageService.AmazonS3
 
                 path = AdjustPathForBucket(bucket, path, service.IsSSLOn());
                 // Ref: http://d36cz9buwru1tt.cloudfront.net/AmazonS3/latest/API/sig-v4-header-based-auth.html#example-signature-calc-put
-                service.CreateHttp("PUT", encodedUrl, path, region, payload).ContinueWithExceptionHandlerTCS(tcs, req =>
+                service.CreateHttp("PUT", encodedUrl, path, region, stream).ContinueWithExceptionHandlerTCS(tcs, req =>
                 {
-                    req.SetStreamBody(length, streamAction, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () =>
+                    req.SetStreamBody(length, writeStreamAction, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
                         req.GetVoidResponse(cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);
                     }, HandleException);
