@@ -1,0 +1,87 @@
+#!/usr/bin/env python3
+"""Stand-in for the S3 server, which can't be had here: moto's server on loopback.
+
+Usage: python3 stubs/s3_standin.py COMMAND [ARG...]
+
+Starts `python3 -m moto.server` on a free loopback port with signature checking on: its first
+calls (INITIAL_NO_AUTH_ACTION_COUNT) make an IAM user with an s3:* policy and an access key, and
+every later request must carry a correct AWS Signature V4. Starts Xvfb for the login forms, runs
+COMMAND with
+    S3_STANDIN_ENDPOINT          localhost:PORT
+    S3_STANDIN_ACCESS_KEY_ID     the user's access key
+    S3_STANDIN_SECRET_ACCESS_KEY its secret
+    DISPLAY                      the Xvfb display
+and stops what it started. Exits with COMMAND's exit code.
+"""
+import json, os, socket, subprocess, sys, time
+
+import boto3
+
+SETUP_CALLS = 3  # create_user, put_user_policy, create_access_key
+
+
+def free_port():
+    with socket.socket() as s:
+        s.bind(("127.0.0.1", 0))
+        return s.getsockname()[1]
+
+
+def wait_for_port(port, process):
+    for _ in range(300):
+        if process.poll() is not None:
+            sys.exit("stand-in: a server exited at start")
+        try:
+            socket.create_connection(("127.0.0.1", port), timeout=1).close()
+            return
+        except OSError:
+            time.sleep(0.1)
+    sys.exit("stand-in: a server did not start")
+
+
+def create_user(endpoint):
+    iam = boto3.client("iam", endpoint_url="http://" + endpoint, region_name="us-east-1",
+                       aws_access_key_id="setup", aws_secret_access_key="setup")
+    iam.create_user(UserName="backend")
+    iam.put_user_policy(UserName="backend", PolicyName="s3", PolicyDocument=json.dumps(
+        {"Version": "2012-10-17", "Statement": [{"Effect": "Allow", "Action": "s3:*", "Resource": "*"}]}))
+    return iam.create_access_key(UserName="backend")["AccessKey"]
+
+
+def main():
+    if len(sys.argv) < 2:
+        sys.exit(__doc__)
+    port = free_port()
+    env = dict(os.environ, INITIAL_NO_AUTH_ACTION_COUNT=str(SETUP_CALLS))
+    started = []
+    try:
+        moto = subprocess.Popen([sys.executable, "-m", "moto.server", "-H", "127.0.0.1", "-p", str(port)],
+                                env=env, stdout=subprocess.DEVNULL, stderr=subprocess.DEVNULL)
+        started.append(moto)
+        wait_for_port(port, moto)
+        endpoint = "localhost:%d" % port
+        key = create_user(endpoint)
+
+        display = next(n for n in range(90, 200) if not os.path.exists("/tmp/.X11-unix/X%d" % n))
+        xvfb = subprocess.Popen(["Xvfb", ":%d" % display, "-screen", "0", "1280x1024x24", "-nolisten", "tcp"],
+                                stdout=subprocess.DEVNULL, stderr=subprocess.DEVNULL)
+        started.append(xvfb)
+        for _ in range(100):
+            if os.path.exists("/tmp/.X11-unix/X%d" % display) or xvfb.poll() is not None:
+                break
+            time.sleep(0.1)
+
+        run_env = dict(os.environ, DISPLAY=":%d" % display, S3_STANDIN_ENDPOINT=endpoint,
+                       S3_STANDIN_ACCESS_KEY_ID=key["AccessKeyId"],
+                       S3_STANDIN_SECRET_ACCESS_KEY=key["SecretAccessKey"])
+        return subprocess.call(sys.argv[1:], env=run_env)
+    finally:
+        for process in reversed(started):
+            process.terminate()
+            try:
+                process.wait(10)
+            except subprocess.TimeoutExpired:
+                process.kill()
+
+
+if __name__ == "__main__":
+    sys.exit(main())
