@@ -13,7 +13,7 @@ COMMAND with
     DISPLAY                      the Xvfb display
 and stops what it started. Exits with COMMAND's exit code.
 """
-import json, os, socket, subprocess, sys, time
+import json, os, signal, socket, subprocess, sys, time
 
 import boto3
 
@@ -50,6 +50,7 @@ def create_user(endpoint):
 def main():
     if len(sys.argv) < 2:
         sys.exit(__doc__)
+    signal.signal(signal.SIGTERM, lambda signum, frame: sys.exit(128 + signum))
     port = free_port()
     env = dict(os.environ, INITIAL_NO_AUTH_ACTION_COUNT=str(SETUP_CALLS))
     started = []
