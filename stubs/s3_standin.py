@@ -3,7 +3,7 @@
 
 Usage: python3 stubs/s3_standin.py COMMAND [ARG...]
 
-Starts `python3 -m moto.server` on a free loopback port with signature checking on: its first
+Starts moto's server on a free loopback port with signature checking on: its first
 calls (INITIAL_NO_AUTH_ACTION_COUNT) make an IAM user with an s3:* policy and an access key, and
 every later request must carry a correct AWS Signature V4. Starts Xvfb for the login forms, runs
 COMMAND with
@@ -38,6 +38,33 @@ def wait_for_port(port, process):
     sys.exit("stand-in: a server did not start")
 
 
+def serve(port):
+    """moto's server, mended where it answers otherwise than S3: it checks each signature against
+    the URL as it was sent (moto rebuilds the URL from the decoded one, so a query value such as
+    prefix=dir%2F would be checked as dir/ and its correct signature refused), and names the root
+    of a bucket's versioning state VersioningConfiguration, as S3 does."""
+    from moto.s3.responses import S3Response
+    from moto.server import main as moto_main
+
+    setup_class = S3Response.setup_class
+
+    def setup_class_with_raw_uri(self, request, full_url, headers):
+        setup_class(self, request, full_url, headers)
+        raw_uri = getattr(request, "environ", {}).get("RAW_URI")
+        if raw_uri:
+            self.uri = "%s://%s%s" % (self.parsed_url.scheme, self.parsed_url.netloc, raw_uri)
+
+    get_bucket_versioning = S3Response.get_bucket_versioning
+
+    def get_bucket_versioning_as_s3(self):
+        status, headers, body = get_bucket_versioning(self)
+        return status, headers, body.replace("GetBucketVersioningResponse", "VersioningConfiguration")
+
+    S3Response.setup_class = setup_class_with_raw_uri
+    S3Response.get_bucket_versioning = get_bucket_versioning_as_s3
+    moto_main(["-H", "127.0.0.1", "-p", port])
+
+
 def create_user(endpoint):
     iam = boto3.client("iam", endpoint_url="http://" + endpoint, region_name="us-east-1",
                        aws_access_key_id="setup", aws_secret_access_key="setup")
@@ -50,12 +77,14 @@ def create_user(endpoint):
 def main():
     if len(sys.argv) < 2:
         sys.exit(__doc__)
+    if sys.argv[1] == "--serve":
+        return serve(sys.argv[2])
     signal.signal(signal.SIGTERM, lambda signum, frame: sys.exit(128 + signum))
     port = free_port()
     env = dict(os.environ, INITIAL_NO_AUTH_ACTION_COUNT=str(SETUP_CALLS))
     started = []
     try:
-        moto = subprocess.Popen([sys.executable, "-m", "moto.server", "-H", "127.0.0.1", "-p", str(port)],
+        moto = subprocess.Popen([sys.executable, __file__, "--serve", str(port)],
                                 env=env, stdout=subprocess.DEVNULL, stderr=subprocess.DEVNULL)
         started.append(moto)
         wait_for_port(port, moto)
