@@ -23,7 +23,6 @@ namespace CloudStoragePicker
         protected DialogLoginForm(Func<string[], CancellationToken, Task<string>> loginAction)
         {
             _loginAction = loginAction;
-            Text = "Sign in";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterScreen;
             MinimizeBox = MaximizeBox = false;
