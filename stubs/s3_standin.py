@@ -41,8 +41,10 @@ def wait_for_port(port, process):
 def serve(port):
     """moto's server, mended where it answers otherwise than S3: it checks each signature against
     the URL as it was sent (moto rebuilds the URL from the decoded one, so a query value such as
-    prefix=dir%2F would be checked as dir/ and its correct signature refused), and names the root
-    of a bucket's versioning state VersioningConfiguration, as S3 does."""
+    prefix=dir%2F would be checked as dir/ and its correct signature refused), sets an object's
+    ACL from the AccessControlPolicy in the body (moto took it from headers alone), and names
+    the roots of a bucket's versioning state and of a part listing VersioningConfiguration and
+    ListPartsResult, as S3 does."""
     from moto.s3.responses import S3Response
     from moto.server import main as moto_main
 
@@ -54,14 +56,25 @@ def serve(port):
         if raw_uri:
             self.uri = "%s://%s%s" % (self.parsed_url.scheme, self.parsed_url.netloc, raw_uri)
 
-    get_bucket_versioning = S3Response.get_bucket_versioning
+    def root_named_as_s3(name, moto_root, root):
+        answer = getattr(S3Response, name)
 
-    def get_bucket_versioning_as_s3(self):
-        status, headers, body = get_bucket_versioning(self)
-        return status, headers, body.replace("GetBucketVersioningResponse", "VersioningConfiguration")
+        def answer_as_s3(self):
+            status, headers, body = answer(self)
+            return status, headers, body.replace(moto_root, root)
+        setattr(S3Response, name, answer_as_s3)
 
+    def put_object_acl_from_body(self):
+        if self.body and not self._acl_from_headers(self.headers):
+            self.backend.put_object_acl(self.bucket_name, self.parse_key_name(), self._acl_from_body())
+            return 200, {}, ""
+        return put_object_acl(self)
+
+    put_object_acl = S3Response.put_object_acl
     S3Response.setup_class = setup_class_with_raw_uri
-    S3Response.get_bucket_versioning = get_bucket_versioning_as_s3
+    S3Response.put_object_acl = put_object_acl_from_body
+    root_named_as_s3("get_bucket_versioning", "GetBucketVersioningResponse", "VersioningConfiguration")
+    root_named_as_s3("list_parts", "ListPartsResponse", "ListPartsResult")
     moto_main(["-H", "127.0.0.1", "-p", port])
 
 
