@@ -55,7 +55,7 @@ namespace CloudStoragePicker
         protected abstract string[] GetLoginData();
 
         /// <summary>
-        /// Shown when the server refuses the key pair.
+        /// Shown when the server refuses the key pair: an unknown key or a wrong secret.
         /// </summary>
         protected abstract string InvalidKeyMessage { get; }
 
@@ -111,7 +111,7 @@ namespace CloudStoragePicker
             if (task.IsFaulted)
             {
                 var exception = task.Exception.InnerException;
-                ShowMessage(exception is AmazonAccessDeniedException || exception is CloudUnauthorizedAccessException ? InvalidKeyMessage : exception.Message);
+                ShowMessage(exception is UnauthorizedAccessException ? InvalidKeyMessage : exception.Message);
                 return;
             }
             Token = task.Result;
