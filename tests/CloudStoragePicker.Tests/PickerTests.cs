@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using CloudStoragePicker.AmazonS3;
 using CloudStoragePicker.AmazonS3.SwiftStack;
 using CloudStorageService;
-using Microsoft.Win32;
 using Xunit;
 using static CloudStoragePicker.Tests.StandIn;
 using static CloudStoragePicker.Tests.User;
@@ -48,7 +47,7 @@ namespace CloudStoragePicker.Tests
         [Fact]
         public void DialogSignInSavesTheTokenForSilentSignInUntilLogout() => OnUiThread(async () =>
         {
-            var authRootKey = Registry.CurrentUser.CreateSubKey(@"Software\BackEndTests\" + Guid.NewGuid());
+            var authRootKey = NewAuthRootKey();
             var creator = new AmazonS3PickerCreator(authRootKey, 1, 64, 0);
             Type dialogType = null;
             var user = Answer(dialog =>

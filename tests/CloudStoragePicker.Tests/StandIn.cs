@@ -26,9 +26,17 @@ namespace CloudStoragePicker.Tests
             return string.Join(AmazonS3Service.REGION_SEPARATOR, accessKey ?? AccessKey, secretKey ?? SecretKey, endpoint ?? Endpoint, region, "http", storageType);
         }
 
+        /// <summary>
+        /// A host's sign-in key of its own, under which a creator's pickers keep their tokens.
+        /// </summary>
+        public static RegistryKey NewAuthRootKey()
+        {
+            return Registry.CurrentUser.CreateSubKey(@"Software\BackEndTests\" + Guid.NewGuid());
+        }
+
         public static Picker Picker(string token = null, bool swiftStack = false)
         {
-            var authRootKey = Registry.CurrentUser.CreateSubKey(@"Software\BackEndTests\" + Guid.NewGuid());
+            var authRootKey = NewAuthRootKey();
             var picker = swiftStack ? new SwiftStackPickerCreator(authRootKey, 2, 64, 0).CreatePicker() : new AmazonS3PickerCreator(authRootKey, 1, 64, 0).CreatePicker();
             picker.RefreshToken = token;
             return picker;
