@@ -121,7 +121,18 @@ namespace CloudStorageService
             {
                 streamAction(length, stream).ContinueWith(task =>
                 {
-                    stream.Dispose();
+                    try
+                    {
+                        stream.Dispose();
+                    }
+                    catch (Exception exception)
+                    {
+                        // A cancelled, failed or short write can't close the body: the request is
+                        // dropped, and the write's own end, or this error, ends the task.
+                        req.Abort();
+                        if (task.Status == TaskStatus.RanToCompletion)
+                            task = Task.Factory.FaultedTask(exception);
+                    }
                     task.CompleteWithTCS(tcs);
                 }, TaskScheduler.Default);
             }));
