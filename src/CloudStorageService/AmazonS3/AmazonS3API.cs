@@ -294,7 +294,7 @@ namespace CloudStorageService.AmazonS3
                 // "&versions=" turns the listing into a version listing. Only delete markers that
                 // are latest and lie under path are kept, so restoring removes the marker that
                 // currently hides each key.
-                string url = GetListURL(bucket, path, continuationToken, maxKeys, service) + "&versions=";
+                string url = GetListURL(bucket, path, continuationToken, maxKeys, service, true) + "&versions=";
                 service.CreateHttp("GET", url,AdjustPathForBucket(bucket, "", service.IsSSLOn()), region).ContinueWithExceptionHandlerTCS(tcs, req =>
                 {
                     req.GetXMLResponse<ListDeleteMarkers>(ListDeleteMarkersSerializer).ContinueWithExceptionHandlerTCS(tcs, deletedList =>
