@@ -76,7 +76,7 @@ namespace CloudStoragePicker.AmazonS3
             _storageType = AddField("Storage", List("storageType", "Amazon S3", "Amazon S3 (region)", "AWS GovCloud (US)", "S3 compatible storage", "Virtual-hosted bucket"));
             _region = AddField("Region", List("region"));
             _dualStack = AddField(string.Empty, new CheckBox { Name = "dualStack", Text = "Dual-stack endpoint" });
-            _fips = AddField(string.Empty, new CheckBox { Name = "fips", Text = Resources.DIALOGLOGIN_REQUIRE_FIPS });
+            _fips = AddField(string.Empty, new CheckBox { Name = "fips", Text = Resources.DIALOGLOGIN_REQUIRE_FIPS, AutoSize = true });
             _endpoint = AddField("Endpoint", new TextBox { Name = "endpoint" });
             _regionName = AddField("Region", new TextBox { Name = "regionName" });
             _https = AddField(string.Empty, new CheckBox { Name = "https", Text = "HTTPS", Checked = true });
