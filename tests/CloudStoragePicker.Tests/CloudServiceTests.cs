@@ -223,6 +223,20 @@ namespace CloudStoragePicker.Tests
         }
 
         [Fact]
+        public async Task CancelledOrShortUploadEndsItsTask()
+        {
+            var bucket = await NewBucket(await SignIn());
+            var cancel = new CancellationTokenSource();
+            var cancelled = ((ICloudFolderCreateFileUpload)bucket).CreateFileUpload("cancelled.bin", new MemoryStream(Bytes(300000)), cancel.Token, sent => cancel.Cancel());
+            Func<long, Stream, Task> write = (length, stream) => stream.WriteAsync(Bytes(10), 0, 10);
+            var shortBody = bucket.CreateFileWriteStream("short.bin", 100, write, None);
+
+            await Task.WhenAny(Task.WhenAll(cancelled, shortBody), Task.Delay(30000));
+            Assert.True(cancelled.IsCanceled);
+            Assert.True(shortBody.IsFaulted);
+        }
+
+        [Fact]
         public async Task DownloadAndReadStreamGiveTheWholeFileOrARange()
         {
             var service = await SignIn();
@@ -317,6 +331,7 @@ namespace CloudStoragePicker.Tests
             var dir = await bucket.CreateFolder("dir", None);
             await Put(dir, "a.txt", Bytes(11));
             await Put(dir, "b.txt", Bytes(12));
+            await Put(await dir.CreateFolder("inner", None), "c.txt", Bytes(13));
             await service.GetFileById(file.Id).Delete();
             await service.GetFolderById(dir.Id).Delete();
             await Assert.ThrowsAsync<CloudFileNotFoundException>(() => service.GetFileById(file.Id).Load());
@@ -327,6 +342,7 @@ namespace CloudStoragePicker.Tests
             Assert.Equal(Bytes(10), await Read(service, file.Id));
             Assert.Equal(Bytes(11), await Read(service, dir.Id + "a.txt"));
             Assert.Equal(Bytes(12), await Read(service, dir.Id + "b.txt"));
+            Assert.Equal(Bytes(13), await Read(service, dir.Id + "inner/c.txt"));
         }
 
         [Fact]
