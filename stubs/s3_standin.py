@@ -13,7 +13,7 @@ COMMAND with
     DISPLAY                      the Xvfb display
 and stops what it started. Exits with COMMAND's exit code.
 """
-import json, os, signal, socket, subprocess, sys, time
+import hashlib, json, os, signal, socket, subprocess, sys, time
 
 import boto3
 
@@ -42,9 +42,11 @@ def serve(port):
     """moto's server, mended where it answers otherwise than S3: it checks each signature against
     the URL as it was sent (moto rebuilds the URL from the decoded one, so a query value such as
     prefix=dir%2F would be checked as dir/ and its correct signature refused), sets an object's
-    ACL from the AccessControlPolicy in the body (moto took it from headers alone), and names
+    ACL from the AccessControlPolicy in the body (moto took it from headers alone), names
     the roots of a bucket's versioning state and of a part listing VersioningConfiguration and
-    ListPartsResult, as S3 does."""
+    ListPartsResult, and refuses a request with an x-amz-* header left out of SignedHeaders or a
+    body that doesn't match its x-amz-content-sha256 (moto checked neither), as S3 does."""
+    from moto.s3.exceptions import S3ClientError
     from moto.s3.responses import S3Response
     from moto.server import main as moto_main
 
@@ -70,7 +72,18 @@ def serve(port):
             return 200, {}, ""
         return put_object_acl(self)
 
+    def authenticate_as_s3(self, *args, **kwargs):
+        authenticate(self, *args, **kwargs)
+        signed = self.headers.get("Authorization", "").partition("SignedHeaders=")[2].partition(",")[0].split(";")
+        if any(name.lower().startswith("x-amz-") and name.lower() not in signed for name in self.headers.keys()):
+            raise S3ClientError("AccessDenied", "There were headers present in the request which were not signed")
+        content_sha256 = self.headers.get("x-amz-content-sha256", "UNSIGNED-PAYLOAD")
+        if content_sha256 not in ("UNSIGNED-PAYLOAD", hashlib.sha256(self.body or b"").hexdigest()):
+            raise S3ClientError("XAmzContentSHA256Mismatch", "The provided 'x-amz-content-sha256' header does not match what was computed.")
+
+    authenticate = S3Response._authenticate_and_authorize_s3_action
     put_object_acl = S3Response.put_object_acl
+    S3Response._authenticate_and_authorize_s3_action = authenticate_as_s3
     S3Response.setup_class = setup_class_with_raw_uri
     S3Response.put_object_acl = put_object_acl_from_body
     root_named_as_s3("get_bucket_versioning", "GetBucketVersioningResponse", "VersioningConfiguration")
