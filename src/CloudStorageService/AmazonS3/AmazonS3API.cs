@@ -159,9 +159,10 @@ namespace CloudStorageService.AmazonS3
             DateTime now = DateTime.UtcNow;
             string dateTimeStamp = now.ToString(@"yyyyMMddTHHmmssZ", CultureInfo.InvariantCulture);
             string dateStamp = now.ToString(@"yyyyMMdd", CultureInfo.InvariantCulture);
-            // With no payload, this is the SHA-256 of zero bytes. Callers that stream a body but
-            // pass no payload therefore sign the empty-body hash.
-            string hashedContent = BitConverter.ToString(ExternalManager.ExternalCryptographic.SHA256(payLoad == null ? new byte[0] : payLoad)).ToLower().Replace("-", string.Empty);
+            // With no payload, this is the SHA-256 of zero bytes. A PUT with no payload may stream
+            // a body that isn't known here, as Upload with only a write action does, so it is
+            // sent as UNSIGNED-PAYLOAD instead.
+            string hashedContent = payLoad == null && method == "PUT" ? "UNSIGNED-PAYLOAD" : BitConverter.ToString(ExternalManager.ExternalCryptographic.SHA256(payLoad == null ? new byte[0] : payLoad)).ToLower().Replace("-", string.Empty);
 
             var headers = new Dictionary<string, string>();
             // Every entry in this dictionary is signed and listed in SignedHeaders. The same
