@@ -167,7 +167,7 @@ namespace CloudStoragePicker.Tests
             Assert.Equal(100000, progress.Last());
 
             progress.Clear();
-            await ((ICloudFileDownloadUpload)service.GetFileById(created.Id)).Upload(new MemoryStream(Bytes(200000)), None, progress.Add);
+            await ((ICloudFileDownloadUpload)service.GetFileById(created.Id)).Upload(new ShortReads(Bytes(200000)), None, progress.Add);
             Assert.Equal(Bytes(200000), await Read(service, created.Id));
             Assert.Equal(200000, progress.Last());
 

@@ -68,9 +68,22 @@ namespace CloudStoragePicker.Tests
             return bytes;
         }
 
+        /// <summary>
+        /// Uploads from a stream whose reads give at most 1000 bytes each, as a network stream's may.
+        /// </summary>
         public static Task<ICloudFile> Put(ICloudFolder folder, string name, byte[] bytes, Action<long> progress = null)
         {
-            return ((ICloudFolderCreateFileUpload)folder).CreateFileUpload(name, new MemoryStream(bytes), CancellationToken.None, progress);
+            return ((ICloudFolderCreateFileUpload)folder).CreateFileUpload(name, new ShortReads(bytes), CancellationToken.None, progress);
+        }
+
+        public class ShortReads : MemoryStream
+        {
+            public ShortReads(byte[] bytes) : base(bytes) { }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 1000));
+            }
         }
 
         public static async Task<byte[]> Read(ICloudService service, string fileId, long rangeOffset = 0, long rangeSize = -1)

@@ -133,13 +133,13 @@ namespace CloudStorageService.AmazonS3
             return Task<ICloudFile>.Factory.StartNewTCS(tcs =>
             {
                 Task upload;
-                // Small files are read into memory in one pass; the single Read call assumes the
-                // stream returns all the bytes at once.
+                // Small files are read into memory in one pass, reading until the buffer is full.
                 if (stream.Length < UNITSIZE)
                 {
                     var buf = new byte[stream.Length];
 
-                    stream.Read(buf, 0, buf.Length);
+                    for (int read = 0, count = 1; read < buf.Length && count > 0; read += count)
+                        count = stream.Read(buf, read, buf.Length - read);
                     //单次上传
                     upload = AmazonS3API.Upload(BucketId, EntryPath, Region, buf, stream.GetLength(), Utils.UploadAction(stream, cancellationToken, progress), _service, cancellationToken);
                 }

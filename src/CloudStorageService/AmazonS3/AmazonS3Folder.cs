@@ -411,12 +411,13 @@ namespace CloudStorageService.AmazonS3
 
                 var path = EntryPath + name;
                 // Streams shorter than UNITSIZE go up in a single request from a buffer filled by
-                // one Read call. Larger streams are sent in UNITSIZE chunks, and
+                // reading the whole stream. Larger streams are sent in UNITSIZE chunks, and
                 // extraResumableData, when it is a string, is passed on for resuming.
                 if (stream.Length < UNITSIZE)
                 {
                     var getAllStreamBytes = new byte[stream.Length];
-                    stream.Read(getAllStreamBytes, 0, getAllStreamBytes.Length);
+                    for (int read = 0, count = 1; read < getAllStreamBytes.Length && count > 0; read += count)
+                        count = stream.Read(getAllStreamBytes, read, getAllStreamBytes.Length - read);
                     AmazonS3API.Upload(BucketId, path, Region, stream: getAllStreamBytes, length: stream.GetLength(), writeStreamAction: Utils.UploadAction(stream, cancellationToken, progress), service: _service, cancellationToken: cancellationToken).ContinueWithTCS(tcs, () =>
                     {
                         tcs.TrySetResult(new AmazonS3File(BucketId.Trim(new char[] { '/' }) + ":" + Region + "/" + path, this, _service));
