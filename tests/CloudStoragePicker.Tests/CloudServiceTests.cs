@@ -283,7 +283,7 @@ namespace CloudStoragePicker.Tests
             var bucket = await NewBucket(service);
             var other = await NewBucket(service);
             var dir = await bucket.CreateFolder("dir", None);
-            var file = service.GetFileById((await Put(bucket, "f.txt", Bytes(6))).Id);
+            var file = service.GetFileById((await Put(bucket, "f:1.txt", Bytes(6))).Id);
 
             var copy = await file.Copy(dir);
             Assert.Equal(Bytes(6), await Read(service, copy.Id));

@@ -170,12 +170,12 @@ namespace CloudStorageService.AmazonS3
             headers.Add("Host", requestUri.Authority);
             headers.Add("X-Amz-Content-SHA256", hashedContent);
             headers.Add("x-amz-date", dateTimeStamp);
-            // srcPath carries one extra header as "name:value", split on ':'. A value that itself
-            // contains ':' gives more than two parts and is silently not signed. CopyItem uses
-            // this path for x-amz-copy-source.
+            // srcPath carries one extra header as "name:value", split at the first ':', so a
+            // value that itself contains ':' stays whole. CopyItem uses this path for
+            // x-amz-copy-source.
             if (srcPath != null)
             {
-                var srcPathSplit = srcPath.Split(':');
+                var srcPathSplit = srcPath.Split(new[] { ':' }, 2);
                 if (srcPathSplit.Length == 2)
                 {
                     headers.Add(srcPathSplit[0], srcPathSplit[1]);
