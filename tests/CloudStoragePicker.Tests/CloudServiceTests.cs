@@ -209,6 +209,14 @@ namespace CloudStoragePicker.Tests
 
             Assert.Equal(data, await Read(service, file.Id));
             Assert.True(progress.Min() > FiveMegabytes);
+
+            // Every part is on the server already: the upload is completed with no further part.
+            data = Bytes(FiveMegabytes + 3000);
+            uploadId = await AmazonS3API.PrepareUpload(bucket.BucketId, "whole.bin", bucket.Region, service, None);
+            await AmazonS3API.ExecuteUpload(bucket.BucketId, "whole.bin", 1, uploadId, service, bucket.Region, new Substream(new MemoryStream(data), FiveMegabytes), _ => { }, None);
+            await AmazonS3API.ExecuteUpload(bucket.BucketId, "whole.bin", 2, uploadId, service, bucket.Region, new Substream(new MemoryStream(data) { Position = FiveMegabytes }, 3000), _ => { }, None);
+            file = await ((ICloudFolderCreateFileUpload)bucket).CreateFileUpload("whole.bin", new MemoryStream(data), None, _ => { }, uploadId);
+            Assert.Equal(data, await Read(service, file.Id));
         }
 
         [Fact]

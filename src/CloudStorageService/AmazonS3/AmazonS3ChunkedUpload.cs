@@ -124,11 +124,17 @@ namespace CloudStorageService.AmazonS3
                     {
                         ChunkedListUploadParts(tcs, stream, offset, bucket, path, uploadId, service, region, processAction, cancellationToken, accounts, etags, chunkedUnitSize, result.NextPartNumberMarker.Value);
                     }
-                    else
+                    else if (offset < stream.Length)
                     {
                         // Uploading resumes at the part number after the last one listed, with a
                         // full unit length, even when less than a unit of the stream remains.
                         ChunkedUploadRepeatedUnit(tcs, stream, offset, chunkedUnitSize, bucket, path, accounts[accounts.Count - 1] + 1, uploadId, service, region, processAction, cancellationToken, accounts, etags, chunkedUnitSize);
+                    }
+                    else
+                    {
+                        // The listed parts already cover the whole stream, so the upload is
+                        // completed without sending another part.
+                        AmazonS3API.CompleteUpload(bucket, path, uploadId, region, GetBody(accounts, etags), service, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, uploadId, ResumableUploadExceptionHandler);
                     }
                 }
                 else
