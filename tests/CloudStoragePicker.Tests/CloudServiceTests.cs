@@ -351,6 +351,10 @@ namespace CloudStoragePicker.Tests
             Assert.Equal(Bytes(11), await Read(service, dir.Id + "a.txt"));
             Assert.Equal(Bytes(12), await Read(service, dir.Id + "b.txt"));
             Assert.Equal(Bytes(13), await Read(service, dir.Id + "inner/c.txt"));
+
+            var again = service.GetFolderById(dir.Id).Restore();
+            await Task.WhenAny(again, Task.Delay(30000));
+            Assert.IsType<CloudFileNotFoundException>(again.Exception?.InnerException);
         }
 
         [Fact]

@@ -300,7 +300,7 @@ namespace CloudStorageService.AmazonS3
                 {
                     req.GetXMLResponse<ListDeleteMarkers>(ListDeleteMarkersSerializer).ContinueWithExceptionHandlerTCS(tcs, deletedList =>
                     {
-                        var deletedItems = deletedList.deleteMarkers;
+                        var deletedItems = deletedList.deleteMarkers ?? new DeleteMarker[0];
                         List<DeleteMarker> markerForReturn = new List<DeleteMarker>();
 
                         foreach (var item in deletedItems)
@@ -598,6 +598,10 @@ namespace CloudStorageService.AmazonS3
                                     req.GetVoidResponse().CompleteWithExceptionHandlerTCS(tcs, HandleException);
                                 }, HandleException);
                             }, HandleException);
+                        }
+                        else
+                        {
+                            tcs.TrySetException(new CloudFileNotFoundException(path));
                         }
                     });
                 });
