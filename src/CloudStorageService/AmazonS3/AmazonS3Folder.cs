@@ -42,8 +42,8 @@ namespace CloudStorageService.AmazonS3
         public override EntryCapability Capability
         {
             // The root, which has no parent, can only create. Buckets directly under the root can
-            // create and rename but not delete, and deeper folders can also be deleted.
-            get { return base.Capability | (_parentFolder == null ? EntryCapability.Create : EntryCapability.Create | EntryCapability.Rename | (_parentFolder.Parent == null ? EntryCapability.None : EntryCapability.Delete)); }
+            // also only create, and deeper folders can also be renamed and deleted.
+            get { return base.Capability | (_parentFolder == null ? EntryCapability.Create : EntryCapability.Create | (_parentFolder.Parent == null ? EntryCapability.None : EntryCapability.Rename | EntryCapability.Delete)); }
         }
 
         public override SearchCapability SearchCapability

@@ -365,7 +365,7 @@ namespace CloudStorageService.AmazonS3
         {
             // Folder ids get a trailing "/" so they act as key prefixes; a null or empty id is
             // left as is.
-            if (!folderId.EndsWith("/") && !string.IsNullOrEmpty(folderId))
+            if (!string.IsNullOrEmpty(folderId) && !folderId.EndsWith("/"))
             {
                 folderId += "/";
             }
