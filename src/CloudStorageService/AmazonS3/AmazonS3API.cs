@@ -403,8 +403,7 @@ namespace CloudStorageService.AmazonS3
                 // is then uploaded, so its position must be restored by the upload action or by
                 // the caller for the bytes to be sent.
                 byte[] payload = new byte[subStream.Length];
-                for (int read = 0, count = 1; read < payload.Length && count > 0; read += count)
-                    count = subStream.Read(payload, read, payload.Length - read);
+                subStream.ReadFully(payload);
 
                 path = AdjustPathForBucket(bucket, path, service.IsSSLOn());
                 // Ref: http://d36cz9buwru1tt.cloudfront.net/AmazonS3/latest/API/sig-v4-header-based-auth.html#example-signature-calc-put

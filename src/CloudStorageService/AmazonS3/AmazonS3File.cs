@@ -138,8 +138,7 @@ namespace CloudStorageService.AmazonS3
                 {
                     var buf = new byte[stream.Length];
 
-                    for (int read = 0, count = 1; read < buf.Length && count > 0; read += count)
-                        count = stream.Read(buf, read, buf.Length - read);
+                    stream.ReadFully(buf);
                     //单次上传
                     upload = AmazonS3API.Upload(BucketId, EntryPath, Region, buf, stream.GetLength(), Utils.UploadAction(stream, cancellationToken, progress), _service, cancellationToken);
                 }

@@ -416,8 +416,7 @@ namespace CloudStorageService.AmazonS3
                 if (stream.Length < UNITSIZE)
                 {
                     var getAllStreamBytes = new byte[stream.Length];
-                    for (int read = 0, count = 1; read < getAllStreamBytes.Length && count > 0; read += count)
-                        count = stream.Read(getAllStreamBytes, read, getAllStreamBytes.Length - read);
+                    stream.ReadFully(getAllStreamBytes);
                     AmazonS3API.Upload(BucketId, path, Region, stream: getAllStreamBytes, length: stream.GetLength(), writeStreamAction: Utils.UploadAction(stream, cancellationToken, progress), service: _service, cancellationToken: cancellationToken).ContinueWithTCS(tcs, () =>
                     {
                         tcs.TrySetResult(new AmazonS3File(BucketId.Trim(new char[] { '/' }) + ":" + Region + "/" + path, this, _service));
