@@ -118,7 +118,7 @@ namespace CloudStorageService.AmazonS3
                 // region.
                 if (region == RegionGUID)
                 {
-                    region = "us-east-1";
+                    region = ConstCode.AmazonS3USStandardRegion;
                 }
                 url = url.Replace(EndPointGUID, "s3.amazonaws.com");
                 url = url.Replace(SchemeGUID, "http");
@@ -785,7 +785,7 @@ namespace CloudStorageService.AmazonS3
                 var defaultRegion = service.GetDefaultRegion();
                 // us-east-1 rejects a LocationConstraint body, so the default region sends none.
                 // Every other region must name itself in CreateBucketConfiguration.
-                if (defaultRegion == "us-east-1")
+                if (defaultRegion == ConstCode.AmazonS3USStandardRegion)
                 {
 
                     // Create USStandar Bucket (Default Region)
@@ -963,7 +963,7 @@ namespace CloudStorageService.AmazonS3
                     req.GetXMLResponseForS3<LocationWithoutNamespace>(LocationSerializer, LocationWithoutNamespaceSerializer).ContinueWithExceptionHandlerTCS(tcs, location =>
                     {
                         // empty element means us-east-1
-                        tcs.TrySetResult(String.IsNullOrEmpty(location.region) ? "us-east-1" : location.region);
+                        tcs.TrySetResult(String.IsNullOrEmpty(location.region) ? ConstCode.AmazonS3USStandardRegion : location.region);
                     }, HandleException);
                 }, HandleException);
             });

@@ -113,7 +113,7 @@ namespace CloudStorageService.AmazonS3
                 if (index != -1)
                     return filedirs[0].Substring(index + 1);
                 // A fixed placeholder is returned when the id carries no region.
-                return "[4CC7E830-4FB2-40D2-9C78-41E07CBBBA6F]";
+                return AmazonS3API.RegionGUID;
             }
         }
 

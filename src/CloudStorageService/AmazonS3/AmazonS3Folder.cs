@@ -205,7 +205,7 @@ namespace CloudStorageService.AmazonS3
             {
                 // Entry ids take the form "bucketName:location/"; the fixed token stands in when
                 // no location comes back.
-                entries[index] = new AmazonS3Folder(bucket[index].bucketName + ":" + (location ?? "[4CC7E830-4FB2-40D2-9C78-41E07CBBBA6F]") + "/", this, _service);
+                entries[index] = new AmazonS3Folder(bucket[index].bucketName + ":" + (location ?? AmazonS3API.RegionGUID) + "/", this, _service);
                 // Buckets are resolved one at a time: each location lookup starts only after the
                 // previous one finishes, and the result is set once the last index is filled.
                 // Callers must pass at least one bucket, because index 0 is read without a check.
@@ -324,9 +324,9 @@ namespace CloudStorageService.AmazonS3
                 // follows the same "name:location/" form used by listing.
                 if (BucketId == string.Empty)
                 {
-                    AmazonS3API.CreateBucket(name, "[4CC7E830-4FB2-40D2-9C78-41E07CBBBA6F]", _service, cancellationToken).ContinueWithTCS(tcs, date =>
+                    AmazonS3API.CreateBucket(name, AmazonS3API.RegionGUID, _service, cancellationToken).ContinueWithTCS(tcs, date =>
                     {
-                        var folder = new AmazonS3Folder(name + ":[4CC7E830-4FB2-40D2-9C78-41E07CBBBA6F]/", this, _service);
+                        var folder = new AmazonS3Folder(name + ":" + AmazonS3API.RegionGUID + "/", this, _service);
                         folder._modifiedTime = Convert.ToDateTime(date);
                         folder._createdTime = folder._modifiedTime;
                         tcs.TrySetResult(folder);

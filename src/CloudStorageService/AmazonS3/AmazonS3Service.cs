@@ -450,7 +450,7 @@ namespace CloudStorageService.AmazonS3
             // in case of default userName and password, when picker was build 
             if (authElements.Length != 6)
             {
-                return "us-east-1";
+                return ConstCode.AmazonS3USStandardRegion;
             }
             
             // in case of real auth data
