@@ -266,7 +266,7 @@ namespace CloudStoragePicker.AmazonS3
             var regional = storageType == StorageType.AmazonS3Region || storageType == StorageType.AmazonGovCloud;
             var typed = storageType == StorageType.S3compatible || storageType == StorageType.VirtualBucketHosting;
             _region.Items.Clear();
-            _region.Items.AddRange(Regions(storageType).Select(region => (object)(region.Name + " - " + region.Region)).ToArray());
+            _region.Items.AddRange(Regions(storageType).Select(region => region.Name + " - " + region.Region).ToArray());
             foreach (var field in new Control[] { _region, _dualStack, _fips })
                 ShowField(field, regional);
             foreach (var field in new Control[] { _endpoint, _regionName, _https })

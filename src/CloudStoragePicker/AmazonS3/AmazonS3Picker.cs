@@ -19,8 +19,8 @@ namespace CloudStoragePicker.AmazonS3
         protected override DialogLoginForm CreateDialogLoginForm(Func<string[], System.Threading.CancellationToken, System.Threading.Tasks.Task<string>> loginAction)
         {
             // Hosts reporting a version below 2.2.0 get the V220 login form and all others get the
-            // current one. The cast gives both branches of the conditional one type.
-            return CloudStoragePicker.QuavoTorVersionHelper.IsQuavoTor220LowerVersion ? (DialogLoginForm)new V220.AmazonS3.AmazonS3LoginForm(loginAction) :
+            // current one.
+            return CloudStoragePicker.QuavoTorVersionHelper.IsQuavoTor220LowerVersion ? new V220.AmazonS3.AmazonS3LoginForm(loginAction) :
                 new AmazonS3LoginForm(loginAction);
         }
 

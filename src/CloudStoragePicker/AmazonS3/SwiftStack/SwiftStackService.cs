@@ -23,7 +23,7 @@ namespace CloudStoragePicker.AmazonS3.SwiftStack
                     // The result is set at once through a completion source, so no work runs in
                     // the background.
                     return Task<ICloudFolder>.Factory.StartNewTCS<ICloudFolder>(
-                        tcs => tcs.TrySetResult((ICloudFolder)new AmazonS3Folder(this, "SwiftStack")));
+                        tcs => tcs.TrySetResult(new AmazonS3Folder(this, "SwiftStack")));
                 default:
                     throw new ArgumentOutOfRangeException("key", key, "Not supported KnownFolderKey");
             }
