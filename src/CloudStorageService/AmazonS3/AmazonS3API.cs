@@ -394,7 +394,7 @@ namespace CloudStorageService.AmazonS3
         }
 
         public static Task<string> ExecuteUpload(string bucket, string path, int partNumber, string uploadId, AmazonS3Service service, string region, Stream subStream
-            , Action<long> subProcess, CancellationToken cancellationToken)
+            , Action<long> subProgress, CancellationToken cancellationToken)
         {
             return Task.Factory.StartNewTCS<string>(tcs =>
             {
@@ -409,7 +409,7 @@ namespace CloudStorageService.AmazonS3
                 // Ref: http://d36cz9buwru1tt.cloudfront.net/AmazonS3/latest/API/sig-v4-header-based-auth.html#example-signature-calc-put
                 service.CreateHttp("PUT", encodedUrl, path, region, payload).ContinueWithExceptionHandlerTCS(tcs, req =>
                 {
-                    req.SetStreamBody(subStream.Length, Utils.UploadAction(subStream, cancellationToken, subProcess), cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () =>
+                    req.SetStreamBody(subStream.Length, Utils.UploadAction(subStream, cancellationToken, subProgress), cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
                         // The ETag of each part is returned because CompleteUpload's body must
                         // list every part number with its ETag.

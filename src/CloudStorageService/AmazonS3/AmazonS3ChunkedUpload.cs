@@ -17,26 +17,26 @@ namespace CloudStorageService.AmazonS3
         {
             return Task.Factory.StartNewTCS((tcs) =>
             {
-                var accounts = new List<int>();
+                var partNumbers = new List<int>();
                 var etags = new List<string>();
                 // With no upload id a new multipart upload is started from offset 0 and part 1;
                 // with one, the parts already on the server are listed first so the upload resumes
                 // after them.
                 if (string.IsNullOrEmpty(uploadId))
                 {
-                    AmazonS3API.PrepareUpload(bucket, path, region, service, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, (uploadId1) =>
+                    AmazonS3API.PrepareUpload(bucket, path, region, service, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, (newUploadId) =>
                     {
-                        ChunkedUploadRepeatedUnit(tcs, stream, 0, chunkedUnitSize, bucket, path, 1, uploadId1, service, region, progress, cancellationToken, accounts, etags, chunkedUnitSize);
+                        ChunkedUploadRepeatedUnit(tcs, stream, 0, chunkedUnitSize, bucket, path, 1, newUploadId, service, region, progress, cancellationToken, partNumbers, etags, chunkedUnitSize);
                     }, ResumableUploadExceptionHandler, null);
                 }
                 else
                 {
-                    ChunkedListUploadParts(tcs, stream, 0, bucket, path, uploadId, service, region, progress, cancellationToken, accounts, etags, chunkedUnitSize, 0);
+                    ChunkedListUploadParts(tcs, stream, 0, bucket, path, uploadId, service, region, progress, cancellationToken, partNumbers, etags, chunkedUnitSize, 0);
                 }
             });
         }
 
-        static void ChunkedUploadRepeatedUnit(TaskCompletionSource<VoidTaskResult> tcs, Stream stream, long offset, long length, string bucket, string path, int partNumber, string uploadId, AmazonS3Service service, string region, Action<long> processAction, CancellationToken cancellationToken, List<int> accounts, List<string> etags, long chunkedUnitSize)
+        static void ChunkedUploadRepeatedUnit(TaskCompletionSource<VoidTaskResult> tcs, Stream stream, long offset, long length, string bucket, string path, int partNumber, string uploadId, AmazonS3Service service, string region, Action<long> progress, CancellationToken cancellationToken, List<int> partNumbers, List<string> etags, long chunkedUnitSize)
         {
             // The shared stream is repositioned for every part, so the caller's stream must be
             // seekable and must not be read elsewhere while the upload runs.
@@ -48,13 +48,13 @@ namespace CloudStorageService.AmazonS3
             // Per-part progress is counted from the start of the part; adding the part's offset
             // reports progress over the whole stream, e.g. 3000 bytes into part 3 with 5 MB parts
             // reports 10485760 + 3000.
-            Action<long> tempProgress = (currentProgress) =>
+            Action<long> partProgress = (currentProgress) =>
             {
-                processAction(offset + currentProgress);
+                progress(offset + currentProgress);
             };
-            AmazonS3API.ExecuteUpload(bucket, path, partNumber, uploadId, service, region, chunkedStream, tempProgress, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, (etag) =>
+            AmazonS3API.ExecuteUpload(bucket, path, partNumber, uploadId, service, region, chunkedStream, partProgress, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, (etag) =>
                 {
-                    accounts.Add(partNumber);//加入partnumber
+                    partNumbers.Add(partNumber);//加入partnumber
                     etags.Add(etag);//加入etag
                     offset += length;//从stream中取出一段,供下次循环时使用
                     partNumber++;
@@ -70,13 +70,13 @@ namespace CloudStorageService.AmazonS3
 
                     if (length > 0)
                     {
-                        ChunkedUploadRepeatedUnit(tcs, stream, offset, length, bucket, path, partNumber, uploadId, service, region, processAction, cancellationToken, accounts, etags, chunkedUnitSize);
+                        ChunkedUploadRepeatedUnit(tcs, stream, offset, length, bucket, path, partNumber, uploadId, service, region, progress, cancellationToken, partNumbers, etags, chunkedUnitSize);
                     }
                     else
                     {
                         //全部片段上传完毕，告诉Amazon S3 合并Part
                         //http://docs.aws.amazon.com/zh_cn/AmazonS3/latest/API/mpUploadComplete.html
-                        string body = GetBody(accounts, etags);
+                        string body = GetBody(partNumbers, etags);
 
                         AmazonS3API.CompleteUpload(bucket, path, uploadId, region, body, service, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, uploadId, ResumableUploadExceptionHandler);
                     }
@@ -87,14 +87,14 @@ namespace CloudStorageService.AmazonS3
         /// Builds the CompleteMultipartUpload XML; part numbers and etags must stay paired by
         /// index, which holds because both lists are always appended together.
         /// </summary>
-        static string GetBody(List<int> accounts, List<string> etags)
+        static string GetBody(List<int> partNumbers, List<string> etags)
         {
             var body = new StringBuilder();
             body.Append("<CompleteMultipartUpload>\n");
-            for (int i = 0; i < accounts.Count; i++)
+            for (int i = 0; i < partNumbers.Count; i++)
             {
                 body.Append("   <Part>\n");
-                body.AppendFormat("       <PartNumber>{0}</PartNumber>\n", accounts[i].ToString());
+                body.AppendFormat("       <PartNumber>{0}</PartNumber>\n", partNumbers[i].ToString());
                 body.AppendFormat("       <ETag>{0}</ETag>\n", etags[i]);
                 body.Append("  </Part>\n");
             }
@@ -102,7 +102,7 @@ namespace CloudStorageService.AmazonS3
             return body.ToString();
         }
 
-        static void ChunkedListUploadParts(TaskCompletionSource<VoidTaskResult> tcs, Stream stream, long offset, string bucket, string path, string uploadId, AmazonS3Service service, string region, Action<long> processAction, CancellationToken cancellationToken, List<int> accounts, List<string> etags, long chunkedUnitSize, int partNumberMarker)
+        static void ChunkedListUploadParts(TaskCompletionSource<VoidTaskResult> tcs, Stream stream, long offset, string bucket, string path, string uploadId, AmazonS3Service service, string region, Action<long> progress, CancellationToken cancellationToken, List<int> partNumbers, List<string> etags, long chunkedUnitSize, int partNumberMarker)
         {
             AmazonS3API.ListUploadParts(bucket, path, region, service, cancellationToken, uploadId, partNumberMarker).ContinueWithExceptionHandlerTCS(tcs, (result) =>
             {
@@ -113,7 +113,7 @@ namespace CloudStorageService.AmazonS3
                 {
                     foreach (var part in result.Parts)
                     {
-                        accounts.Add(part.PartNumber);
+                        partNumbers.Add(part.PartNumber);
                         etags.Add(part.ETag);
                         offset += part.Size;
                     }
@@ -122,26 +122,26 @@ namespace CloudStorageService.AmazonS3
                     // server returned until the listing is no longer truncated.
                     if (result.IsTruncated != null && result.IsTruncated.Value)
                     {
-                        ChunkedListUploadParts(tcs, stream, offset, bucket, path, uploadId, service, region, processAction, cancellationToken, accounts, etags, chunkedUnitSize, result.NextPartNumberMarker.Value);
+                        ChunkedListUploadParts(tcs, stream, offset, bucket, path, uploadId, service, region, progress, cancellationToken, partNumbers, etags, chunkedUnitSize, result.NextPartNumberMarker.Value);
                     }
                     else if (offset < stream.Length)
                     {
                         // Uploading resumes at the part number after the last one listed, with a
                         // full unit length, even when less than a unit of the stream remains.
-                        ChunkedUploadRepeatedUnit(tcs, stream, offset, chunkedUnitSize, bucket, path, accounts[accounts.Count - 1] + 1, uploadId, service, region, processAction, cancellationToken, accounts, etags, chunkedUnitSize);
+                        ChunkedUploadRepeatedUnit(tcs, stream, offset, chunkedUnitSize, bucket, path, partNumbers[partNumbers.Count - 1] + 1, uploadId, service, region, progress, cancellationToken, partNumbers, etags, chunkedUnitSize);
                     }
                     else
                     {
                         // The listed parts already cover the whole stream, so the upload is
                         // completed without sending another part.
-                        AmazonS3API.CompleteUpload(bucket, path, uploadId, region, GetBody(accounts, etags), service, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, uploadId, ResumableUploadExceptionHandler);
+                        AmazonS3API.CompleteUpload(bucket, path, uploadId, region, GetBody(partNumbers, etags), service, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, uploadId, ResumableUploadExceptionHandler);
                     }
                 }
                 else
                 {
                     // An upload id that has no parts yet starts again from the beginning of the
                     // stream.
-                    ChunkedUploadRepeatedUnit(tcs, stream, 0, chunkedUnitSize, bucket, path, 1, uploadId, service, region, processAction, cancellationToken, accounts, etags, chunkedUnitSize);
+                    ChunkedUploadRepeatedUnit(tcs, stream, 0, chunkedUnitSize, bucket, path, 1, uploadId, service, region, progress, cancellationToken, partNumbers, etags, chunkedUnitSize);
                 }
             }, ResumableUploadExceptionHandler, uploadId);
         }
