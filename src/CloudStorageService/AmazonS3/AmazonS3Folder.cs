@@ -160,19 +160,19 @@ namespace CloudStorageService.AmazonS3
         {
             if (_service.GetStorageType() == StorageType.AS3Bucket)
             {
-                AmazonS3API.ListRootForBucket(_service, cancellationToken).ContinueWithTCS(tcs, taskBuckets =>
+                AmazonS3API.ListRootForBucket(_service, cancellationToken).ContinueWithTCS(tcs, root =>
                 {
                     // In single-bucket storage the root holds exactly one bucket, built from the
                     // returned name, so length is always 1 here and the empty branch is not
                     // reached.
                     var buckets = new Bucket[1];
                     buckets[0] = new Bucket();
-                    buckets[0].bucketName = taskBuckets.bucketName;
+                    buckets[0].bucketName = root.bucketName;
                     var length = buckets == null ? 0 : buckets.Length;
                     var entries = new ICloudEntry[length];
                     if (length > 0)
                     {
-                        SetListBucks(tcs, buckets, entries, 0);
+                        SetListBuckets(tcs, buckets, entries, 0);
                     }
                     else
                     {
@@ -182,14 +182,14 @@ namespace CloudStorageService.AmazonS3
             }
             else
             {
-                AmazonS3API.ListRoot(_service, cancellationToken).ContinueWithTCS(tcs, buckets =>
+                AmazonS3API.ListRoot(_service, cancellationToken).ContinueWithTCS(tcs, root =>
                 {
-                    var bucker = buckets.buckets.bucket;
-                    var length = bucker == null ? 0 : bucker.Length;
+                    var buckets = root.buckets.bucket;
+                    var length = buckets == null ? 0 : buckets.Length;
                     var entries = new ICloudEntry[length];
                     if (length > 0)
                     {
-                        SetListBucks(tcs, bucker, entries, 0);
+                        SetListBuckets(tcs, buckets, entries, 0);
                     }
                     else
                     {
@@ -199,7 +199,7 @@ namespace CloudStorageService.AmazonS3
             }
         }
 
-        private void SetListBucks(TaskCompletionSource<ICloudEntry[]> tcs, Bucket[] bucket, ICloudEntry[] entries, int index)
+        private void SetListBuckets(TaskCompletionSource<ICloudEntry[]> tcs, Bucket[] bucket, ICloudEntry[] entries, int index)
         {
             AmazonS3API.GetBucketLocation(bucket[index].bucketName, _service).ContinueWithTCS(tcs, location =>
             {
@@ -215,7 +215,7 @@ namespace CloudStorageService.AmazonS3
                 }
                 else
                 {
-                    SetListBucks(tcs, bucket, entries, index);
+                    SetListBuckets(tcs, bucket, entries, index);
                 }
             });
         }
@@ -224,11 +224,11 @@ namespace CloudStorageService.AmazonS3
         {
             // Lists with this folder's BucketId and EntryPath rather than the bucketId and
             // entryPath parameters, which are only passed through to the next page.
-            AmazonS3API.List(BucketId, EntryPath, Region, continuationToken: continuationToken, _service: _service, cancellationToken: cancellationToken).ContinueWithTCS(tcs, obj =>
+            AmazonS3API.List(BucketId, EntryPath, Region, continuationToken: continuationToken, _service: _service, cancellationToken: cancellationToken).ContinueWithTCS(tcs, page =>
             {
-                var folders = obj.CommonPrefixes;
+                var folders = page.CommonPrefixes;
                 var folderCount = folders == null ? 0 : folders.Length;
-                var files = obj.file;
+                var files = page.file;
                 var fileCount = files == null ? 0 : files.Length;
                 var fileIndex = 0;
                 // Skips the first listed object when its path equals this folder's own path, so
@@ -257,9 +257,9 @@ namespace CloudStorageService.AmazonS3
                 // continuation token and results accumulate in the same list; the task completes
                 // only after the last page, with folders and files of each page interleaved in
                 // page order.
-                if (Convert.ToBoolean(obj.isTruncated))
+                if (Convert.ToBoolean(page.isTruncated))
                 {
-                    ListItemPages(tcs, cancellationToken, entries, bucketId, entryPath, obj.nextContinuationToken);
+                    ListItemPages(tcs, cancellationToken, entries, bucketId, entryPath, page.nextContinuationToken);
                 }
                 else
                 {
@@ -365,8 +365,8 @@ namespace CloudStorageService.AmazonS3
                         // Swaps the last path segment of the id for the new name; the trailing "/"
                         // is trimmed first so that segment is found. For example, "b:r/a/old/"
                         // becomes "b:r/a/new/".
-                        var xid = _id.TrimEnd(new char[] { '/' }).LastIndexOf('/');
-                        var folder = new AmazonS3Folder(_id.Substring(0, xid + 1) + name + "/", _parentFolder, _service);
+                        var parentIndex = _id.TrimEnd(new char[] { '/' }).LastIndexOf('/');
+                        var folder = new AmazonS3Folder(_id.Substring(0, parentIndex + 1) + name + "/", _parentFolder, _service);
                         tcs.TrySetResult(folder);
                     });
                 }
@@ -449,30 +449,30 @@ namespace CloudStorageService.AmazonS3
 
         private void SearchItemPages(TaskCompletionSource<ICloudEntry[]> tcs, CancellationToken cancellationToken, string searchName, string continuationToken, Action<ICloudEntry[]> enumCloudEntryVirtualizationAction, SearchOptions searchOptions)
         {
-            AmazonS3API.List(BucketId, EntryPath, Region, continuationToken: continuationToken, _service: _service, cancellationToken: cancellationToken, searchOptions: searchOptions).ContinueWithTCS(tcs, obj =>
+            AmazonS3API.List(BucketId, EntryPath, Region, continuationToken: continuationToken, _service: _service, cancellationToken: cancellationToken, searchOptions: searchOptions).ContinueWithTCS(tcs, page =>
             {
                 var folderName = new List<string>();
                 var fileList = new List<File>();
-                FilterItems(searchName, obj, out folderName, out fileList);
+                FilterItems(searchName, page, out folderName, out fileList);
                 var entries = new List<ICloudEntry>();
-                var BId = BucketId.Trim(new char[] { '/' }) + ":" + Region + "/";
+                var bucketIdPrefix = BucketId.Trim(new char[] { '/' }) + ":" + Region + "/";
                 foreach (var folder in folderName)
                 {
                     // A recursive search returns entries without a parent, because a match may lie
                     // in a deeper folder than this one.
-                    entries.Add(new AmazonS3Folder(BId + folder, searchOptions.IsAllSubfolders ? null : this, _service));
+                    entries.Add(new AmazonS3Folder(bucketIdPrefix + folder, searchOptions.IsAllSubfolders ? null : this, _service));
                 }
                 foreach (var file in fileList)
                 {
-                    entries.Add(new AmazonS3File(BId, file, searchOptions.IsAllSubfolders ? null : this, _service));
+                    entries.Add(new AmazonS3File(bucketIdPrefix, file, searchOptions.IsAllSubfolders ? null : this, _service));
                 }
                 // Each page's matches reach the caller through the callback as they arrive; the
                 // task itself always ends with an empty array.
                 if (entries.Count > 0)
                     enumCloudEntryVirtualizationAction?.Invoke(entries.ToArray());
-                if (Convert.ToBoolean(obj.isTruncated))
+                if (Convert.ToBoolean(page.isTruncated))
                 {
-                    SearchItemPages(tcs, cancellationToken, searchName, obj.nextContinuationToken, enumCloudEntryVirtualizationAction, searchOptions);
+                    SearchItemPages(tcs, cancellationToken, searchName, page.nextContinuationToken, enumCloudEntryVirtualizationAction, searchOptions);
                 }
                 else
                 {
@@ -481,13 +481,13 @@ namespace CloudStorageService.AmazonS3
             });
         }
 
-        private void FilterItems(string name, FileList obj, out List<string> folderList, out List<File> fileList)
+        private void FilterItems(string name, FileList page, out List<string> folderList, out List<File> fileList)
         {
             folderList = new List<string>();
             fileList = new List<File>();
-            var folders = obj.CommonPrefixes;
+            var folders = page.CommonPrefixes;
             var folderCount = folders == null ? 0 : folders.Length;
-            var files = obj.file;
+            var files = page.file;
             var fileCount = files == null ? 0 : files.Length;
             var entryPathLength = EntryPath.Length;
             for (var i = 0; i < folderCount; i++)
