@@ -225,12 +225,12 @@ namespace CloudStorageService.AmazonS3
         static readonly XmlSerializer BucketListSerializer = new XmlSerializer(typeof(BucketList));
         static readonly XmlSerializer BucketListWithoutNamespaceSerializer = new XmlSerializer(typeof(BucketListWithoutNamespace));
 
-        public static Task<BucketListWithoutNamespace> Login(String accessTocken)
+        public static Task<BucketListWithoutNamespace> Login(String accessToken)
         {
-            return Task.Factory.StartNewTCS<BucketListWithoutNamespace>(tcs => CreateHttp(accessTocken, "GET", AmazonS3API.BaseUrl)
-                .GetXMLResponseForS3<BucketListWithoutNamespace>(BucketListSerializer, BucketListWithoutNamespaceSerializer).ContinueWithExceptionHandlerTCS(tcs, bucktList =>
+            return Task.Factory.StartNewTCS<BucketListWithoutNamespace>(tcs => CreateHttp(accessToken, "GET", AmazonS3API.BaseUrl)
+                .GetXMLResponseForS3<BucketListWithoutNamespace>(BucketListSerializer, BucketListWithoutNamespaceSerializer).ContinueWithExceptionHandlerTCS(tcs, bucketList =>
                 {
-                    tcs.TrySetResult(bucktList);
+                    tcs.TrySetResult(bucketList);
                 }, HandleException));
         }
         #endregion Login for AS3
@@ -238,12 +238,12 @@ namespace CloudStorageService.AmazonS3
         #region Login for Bucket
         static readonly XmlSerializer FileListSerializer = new XmlSerializer(typeof(FileList));
 
-        public static Task<FileList> LoginForBucket(String accessTocken)
+        public static Task<FileList> LoginForBucket(String accessToken)
         {
-            return Task.Factory.StartNewTCS<FileList>(tcs => CreateHttp(accessTocken, "GET", AmazonS3API.BaseUrl)
-                .GetXMLResponse<FileList>(FileListSerializer).ContinueWithExceptionHandlerTCS(tcs, FileList =>
+            return Task.Factory.StartNewTCS<FileList>(tcs => CreateHttp(accessToken, "GET", AmazonS3API.BaseUrl)
+                .GetXMLResponse<FileList>(FileListSerializer).ContinueWithExceptionHandlerTCS(tcs, fileList =>
                 {
-                    tcs.TrySetResult(FileList);
+                    tcs.TrySetResult(fileList);
                 }, HandleException));
         }
         #endregion Login for Bucket
